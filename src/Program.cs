@@ -323,7 +323,7 @@ namespace GalsaNor
 
                     if (copyFile)
                     {
-                        string path = dirShared + "\\" + fileName;
+                        string path = Path.Combine(dirShared, fileName);
                         // Telemetry files are stored in the shared folder with a .csv extension,
                         // and the exists test below checks that renamed path.
                         if (extension == ".smkt")
@@ -471,9 +471,11 @@ namespace GalsaNor
                 foreach (var item in dirFiles)
                 {
                     string[] fileType = item.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    // This splits on the "CloudServices\" segment. dirType[0] is the parent path,
-                    // and the renamed file goes back into the same folder with the hwid prefix.
-                    string[] dirType = item.Split(new[] { "CloudServices\\" }, StringSplitOptions.RemoveEmptyEntries);
+                    // This splits on the "CloudServices" segment followed by the platform's
+                    // directory separator, as Directory.GetFiles returns it. dirType[0] is the
+                    // parent path, and the renamed file goes back into the same folder with the
+                    // hwid prefix.
+                    string[] dirType = item.Split(new[] { "CloudServices" + Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
                     string[] originalName = dirType[1].Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
 
                     string itemType = fileType[1];
