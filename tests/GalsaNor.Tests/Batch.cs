@@ -54,13 +54,12 @@ namespace GalsaNor.Tests
 
         // Writes a file below the program's folder ("Temp/a.smkt", "../Data/CloudServices/z.log"),
         // last written the given time ago.
-        public string Put(string relativePath, byte[] bytes, TimeSpan age = default)
+        public void Put(string relativePath, byte[] bytes, TimeSpan age = default)
         {
             var path = Path.GetFullPath(Path.Combine(Folder, relativePath));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, bytes);
             File.SetLastWriteTime(path, DateTime.Now - age);
-            return path;
         }
 
         public static byte[] Bytes(int count)
@@ -97,7 +96,7 @@ namespace GalsaNor.Tests
             lock (output) return output.ToString();
         }
 
-        public static int FreePort()
+        private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -41,8 +41,6 @@ namespace GalsaNor.Tests
             Second = Batch.Run();
         }
 
-        public string In(string folder, string name) => Path.Combine(folder, name);
-
         public void Dispose() => Batch.Dispose();
     }
 
@@ -62,50 +60,50 @@ namespace GalsaNor.Tests
         {
             Assert.Contains("Terminado proceso de batch", pass.First);
             Assert.Contains("Enviando en modo particionado", pass.First);
-            Assert.Equal(pass.Telemetry, File.ReadAllBytes(pass.In(batch.Socrates, "a.smkt")));
-            Assert.Equal(pass.Replay, File.ReadAllBytes(pass.In(batch.Socrates, "b.smkrz")));
-            Assert.False(File.Exists(pass.In(batch.Temp, "a.smkt")));
-            Assert.False(File.Exists(pass.In(batch.Temp, "b.smkrz")));
+            Assert.Equal(pass.Telemetry, File.ReadAllBytes(Path.Combine(batch.Socrates, "a.smkt")));
+            Assert.Equal(pass.Replay, File.ReadAllBytes(Path.Combine(batch.Socrates, "b.smkrz")));
+            Assert.False(File.Exists(Path.Combine(batch.Temp, "a.smkt")));
+            Assert.False(File.Exists(Path.Combine(batch.Temp, "b.smkrz")));
         }
 
         [Fact]
         public void TempFileOlderThanSevenDaysIsDeletedWithoutUpload()
         {
-            Assert.False(File.Exists(pass.In(batch.Temp, "viejo.smkt")));
-            Assert.False(File.Exists(pass.In(batch.Socrates, "viejo.smkt")));
+            Assert.False(File.Exists(Path.Combine(batch.Temp, "viejo.smkt")));
+            Assert.False(File.Exists(Path.Combine(batch.Socrates, "viejo.smkt")));
         }
 
         [Fact]
         public void OfflineSessionFileIsNotUploadedAndStaysInTemp()
         {
-            Assert.True(File.Exists(pass.In(batch.Temp, "x-1.smkt")));
-            Assert.False(File.Exists(pass.In(batch.Socrates, "x-1.smkt")));
+            Assert.True(File.Exists(Path.Combine(batch.Temp, "x-1.smkt")));
+            Assert.False(File.Exists(Path.Combine(batch.Socrates, "x-1.smkt")));
         }
 
         [Fact]
         public void SmkrAndCsvAreClearedFromTempButVrcStays()
         {
-            Assert.False(File.Exists(pass.In(batch.Temp, "c.smkr")));
-            Assert.False(File.Exists(pass.In(batch.Temp, "d.csv")));
-            Assert.True(File.Exists(pass.In(batch.Temp, "e.vrc")));
+            Assert.False(File.Exists(Path.Combine(batch.Temp, "c.smkr")));
+            Assert.False(File.Exists(Path.Combine(batch.Temp, "d.csv")));
+            Assert.True(File.Exists(Path.Combine(batch.Temp, "e.vrc")));
         }
 
         [Fact]
         public void LauncherCloudServicesLogsAreDeletedOtherFilesStay()
         {
             var launcher = Path.Combine(batch.Root, "Data", "CloudServices");
-            Assert.False(File.Exists(pass.In(launcher, "z.log")));
-            Assert.True(File.Exists(pass.In(launcher, "z.txt")));
+            Assert.False(File.Exists(Path.Combine(launcher, "z.log")));
+            Assert.True(File.Exists(Path.Combine(launcher, "z.txt")));
         }
 
         [Fact]
         public void SmklogIsUploadedDirectToSfmAndZipIsDeletedWithoutUpload()
         {
             Assert.Contains("Enviando en modo direct", pass.First);
-            Assert.Equal(Batch.Bytes(14), File.ReadAllBytes(pass.In(batch.Sfm, "f.smklog")));
-            Assert.False(File.Exists(pass.In(batch.Temp, "f.smklog")));
-            Assert.False(File.Exists(pass.In(batch.Temp, "g.zip")));
-            Assert.False(File.Exists(pass.In(batch.Sfm, "g.zip")));
+            Assert.Equal(Batch.Bytes(14), File.ReadAllBytes(Path.Combine(batch.Sfm, "f.smklog")));
+            Assert.False(File.Exists(Path.Combine(batch.Temp, "f.smklog")));
+            Assert.False(File.Exists(Path.Combine(batch.Temp, "g.zip")));
+            Assert.False(File.Exists(Path.Combine(batch.Sfm, "g.zip")));
         }
 
         [Fact]
@@ -114,32 +112,32 @@ namespace GalsaNor.Tests
             var cloud = Path.Combine(batch.Folder, "Data", "CloudServices");
             Assert.Contains("Renombrado archivo a", pass.First);
             Assert.Contains(Environment.MachineName + "_old.csLog", pass.First);
-            Assert.False(File.Exists(pass.In(cloud, "old.log")));
-            Assert.True(File.Exists(pass.In(cloud, "new.log")));
+            Assert.False(File.Exists(Path.Combine(cloud, "old.log")));
+            Assert.True(File.Exists(Path.Combine(cloud, "new.log")));
         }
 
         [Fact]
         public void SharedFoldersLoseFilesOlderThanSevenDaysAndKeepRecentOnes()
         {
             var pdf = Path.Combine(batch.Shared, "InformesPDF");
-            Assert.False(File.Exists(pass.In(batch.Shared, "stale.csv")));
-            Assert.True(File.Exists(pass.In(batch.Shared, "fresh.csv")));
-            Assert.False(File.Exists(pass.In(pdf, "stale.pdf")));
-            Assert.True(File.Exists(pass.In(pdf, "fresh.pdf")));
+            Assert.False(File.Exists(Path.Combine(batch.Shared, "stale.csv")));
+            Assert.True(File.Exists(Path.Combine(batch.Shared, "fresh.csv")));
+            Assert.False(File.Exists(Path.Combine(pdf, "stale.pdf")));
+            Assert.True(File.Exists(Path.Combine(pdf, "fresh.pdf")));
         }
 
         [Fact]
         public void SessionFilesAreCopiedToSharedFolderTelemetryAsCsv()
         {
-            Assert.Equal(pass.Telemetry, File.ReadAllBytes(pass.In(batch.Shared, "a.csv")));
-            Assert.Equal(pass.Replay, File.ReadAllBytes(pass.In(batch.Shared, "b.smkrz")));
+            Assert.Equal(pass.Telemetry, File.ReadAllBytes(Path.Combine(batch.Shared, "a.csv")));
+            Assert.Equal(pass.Replay, File.ReadAllBytes(Path.Combine(batch.Shared, "b.smkrz")));
         }
 
         [Fact]
         public void SecondRunDoesNotCopyOverAFileAlreadyInSharedFolder()
         {
             Assert.Contains("ya existe en el directorio de destino", pass.Second);
-            Assert.Equal(pass.Offline, File.ReadAllBytes(pass.In(batch.Shared, "x-1.csv")));
+            Assert.Equal(pass.Offline, File.ReadAllBytes(Path.Combine(batch.Shared, "x-1.csv")));
         }
     }
 }
