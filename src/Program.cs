@@ -134,18 +134,20 @@ namespace GalsaNor
                 database.connectDatabase();
 
                 db.sendSessionsLocal(config);
-                // The Socrates send happens only when the config flag is set. Any exception also
-                // skips closeDatabase.
+                // The Socrates send happens only when the config flag is set. The database is
+                // closed even when a send throws.
                 if (config.sentToSocrates)
                 {
                     db.sendSessionsLocalSocrates(config);
                 }
-
-                database.closeDatabase();
             }
             catch (Exception ex)
             {
                 log.Error(logLoc, "Error al enviar las sesiones locales: " + ex.Message);
+            }
+            finally
+            {
+                database.closeDatabase();
             }
 
             stopW.Stop();
@@ -728,10 +730,11 @@ namespace GalsaNor
                     // The byte count is reset on every attempt because each attempt resends the
                     // whole file from the start.
                     sentSize = 0;
+                    FileStream fs = null;
                     try
                     {
                         log.Info(logLoc, "[" + actualRetry.ToString() + "/" + maxRetry.ToString() + "] Enviando archivo " + fileName + " a " + FTPHost + " con un tamaño de " + filesize + " (kb)");
-                        FileStream fs = System.IO.File.OpenRead(filePath);
+                        fs = System.IO.File.OpenRead(filePath);
 
                         // The URL is built by plain concatenation, so the configured host and
                         // directory must supply every slash between the parts.
@@ -844,8 +847,8 @@ namespace GalsaNor
 
                                 // A write exception caught inside the switch leaves sentSize short
                                 // of the buffer length, so control reaches this branch instead of
-                                // the outer catch. The attempt is then counted as pending, but the
-                                // outer loop's retry limit is never checked here.
+                                // the outer catch. The attempt is then counted as pending, and the
+                                // retry limit is checked here as well.
                                 if (sentSize == buffer.Length)
                                 {
                                     log.Info(logLoc, "Archivo enviado correctamente al servidor " + FTPHost);
@@ -863,12 +866,17 @@ namespace GalsaNor
                                 }
                                 else
                                 {
-                                    // Retry stays true on this path, so the while loop immediately
-                                    // makes another attempt without waiting the 5 seconds used by
-                                    // the outer catch.
+                                    // Until the retry limit, the while loop immediately makes
+                                    // another attempt without waiting the 5 seconds used by the
+                                    // outer catch.
                                     log.Info(logLoc, "El archivo no se ha enviado completamente [" + (sentSize / 1024) + "/" + (buffer.Length / 1024) + "] Se volverá a intentar enviar más tarde");
                                     actualRetry++;
                                     archivosPendientes++;
+                                    if (actualRetry >= maxRetry)
+                                    {
+                                        retry = false;
+                                        resultado = 3;
+                                    }
                                 }
 
                             
@@ -888,6 +896,8 @@ namespace GalsaNor
                         // starts at 1, is incremented before the test, and each failure is
                         // followed by a 5 s wait.
                         log.Info(logLoc, "Error al procesar el envio [0]: " + ex.Message + ex.StackTrace);
+                        if (fs != null)
+                            fs.Close();
                         actualRetry++;
                         if (actualRetry < maxRetry)
                         {
@@ -955,9 +965,8 @@ namespace GalsaNor
 
 
                 int year;
-                // A folder qualifies when the text before its first hyphen is a four-digit number.
-                // At least two more hyphen parts are needed, otherwise folderName[2] throws out of
-                // the loop.
+                // A folder qualifies when the text before its first hyphen is a four-digit number
+                // and at least two more hyphen parts follow, which the zip name takes.
                 foreach (String dir in directories) {
                     directory = dir.Split('\\');
 
@@ -970,7 +979,7 @@ namespace GalsaNor
 
 
 
-                    if (folderName[0].Length == 4 & isYear) {
+                    if (folderName[0].Length == 4 & isYear & folderName.Length > 2) {
                         log.Info(logLoc, "Folder crash detectado! --> " + dir);
 
                         // The zip name joins hwid with the first three hyphen parts, without

@@ -8,10 +8,14 @@ namespace GalsaNor.Tests
 {
     public class RetryTests
     {
-        [Fact]
-        public void PendingFileKeepsTheBatchRunningWithDefaultIntervalWhenIntervalIsNotANumber()
+        [Theory]
+        // No server: every attempt fails to connect. A non-numeric interval falls back to 120 s.
+        [InlineData(false, "batchInterval", "pronto")]
+        // A transfer type other than 0 or 1 sends nothing: each attempt is incomplete.
+        [InlineData(true, "FTP_TransferType", "2")]
+        public void PendingFileGivesUpAfterFourAttemptsAndKeepsTheBatchRunning(bool ftpServer, string key, string value)
         {
-            using var batch = new Batch(false, ("batchInterval", "pronto"));
+            using var batch = new Batch(ftpServer, (key, value));
             batch.Put("Temp/p.smkt", Batch.Bytes(200));
             const string again = "El proceso se ejecutará de nuevo en 120 segundos";
 
@@ -26,6 +30,8 @@ namespace GalsaNor.Tests
             if (running) process.Kill();
 
             Assert.Contains(again, Text());
+            Assert.Contains("[4/5] Enviando archivo p.smkt", Text());
+            Assert.DoesNotContain("[5/5]", Text());
             Assert.True(running);
             Assert.True(File.Exists(Path.Combine(batch.Temp, "p.smkt")));
         }
