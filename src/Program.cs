@@ -107,7 +107,7 @@ namespace GalsaNor
                 // and is less than 10 days old keeps the process running.
                 if (archivosPendientes > 0)
                 {
-                    log.Info(logLoc, "El proceso se ejecutará de nuevo en " + ((batchInterval / 1000)).ToString() + " segundos");
+                    log.Info(logLoc, "El proceso se ejecutará de nuevo en " + (batchInterval / 1000).ToString() + " segundos");
                     start = 2; // ya no copiamos los datos a sharedFolder
                     Thread.Sleep(batchInterval);
                 }
@@ -342,7 +342,7 @@ namespace GalsaNor
                             stopWS.Start();
                             File.Copy(item, path);
                             stopWS.Stop();
-                            log.Info(logLoc, "El Archivo " + path + " se ha copiado correctamente. Tiempo: " + stopWS.Elapsed.ToString()); ;
+                            log.Info(logLoc, "El Archivo " + path + " se ha copiado correctamente. Tiempo: " + stopWS.Elapsed.ToString());
 
                         }
                         else
